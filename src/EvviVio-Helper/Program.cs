@@ -117,6 +117,9 @@ namespace BelteLio
 
         private static void LogMessage(string message)
         {
+#pragma warning disable CS0162 // bDebug is a compile-time switch
+            if (bDebug) File.AppendAllText(GetLogFile(), message + Environment.NewLine);
+#pragma warning restore CS0162
         }
 
         private static string ReadGoogleNativeMessage()
@@ -221,10 +224,10 @@ namespace BelteLio
                 }
 
                 // Chrome
-                Registry.SetValue(string.Format(@"HKEY_CURRENT_USER\{0}{1}", NativeMessagingHostsRegKey, ExtensionNamespace), null, manifestPath);
+                Registry.SetValue(string.Format(@"HKEY_CURRENT_USER\{0}{1}", NativeMessagingHostsRegKey, ExtensionNamespace), "", manifestPath);
 
                 // Firefox
-                Registry.SetValue(string.Format(@"HKEY_CURRENT_USER\{0}{1}", NativeMessagingHostsFirefoxRegKey, ExtensionNamespace), null, manifestFirefoxPath);
+                Registry.SetValue(string.Format(@"HKEY_CURRENT_USER\{0}{1}", NativeMessagingHostsFirefoxRegKey, ExtensionNamespace), "", manifestFirefoxPath);
 
                 // Register uninstaller
                 Registry.SetValue(uninstallKey, "Comments", NativeUninstallInfo);
