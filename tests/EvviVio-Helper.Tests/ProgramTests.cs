@@ -22,6 +22,8 @@ namespace BelteLio.Tests
 
         private string InstallPath => Path.Combine(home, ".local", "share", @"EvviVio\ClickOnceHelper");
         private string InstalledExe => Path.Combine(InstallPath, "EvviVio-Helper.exe");
+        private string ChromeManifest => Path.Combine(InstallPath, "com.evvivio.clickonce.json");
+        private string FirefoxManifest => Path.Combine(InstallPath, "com.evvivio.clickonce.firefox.json");
         private string RundllLog => Path.Combine(home, "rundll32.log");
 
         private static string Metadata(string key) =>
@@ -73,15 +75,15 @@ namespace BelteLio.Tests
 
             Assert.True(File.Exists(InstalledExe));
             string escapedExe = "\"path\": \"" + InstalledExe.Replace(@"\", @"\\") + "\"";
-            string chromeManifest = Path.Combine(InstallPath, "com.evvivio.clickonce.json");
-            string firefoxManifest = Path.Combine(InstallPath, "com.evvivio.clickonce.firefox.json");
-            Assert.Contains(escapedExe, File.ReadAllText(chromeManifest));
-            Assert.Contains("\"allowed_origins\": [\"chrome-extension://", File.ReadAllText(chromeManifest));
-            Assert.Contains(escapedExe, File.ReadAllText(firefoxManifest));
-            Assert.Contains("\"allowed_extensions\": [\"ClickOnceHelper@evvivio.com\"]", File.ReadAllText(firefoxManifest));
+            string chromeManifest = File.ReadAllText(ChromeManifest);
+            string firefoxManifest = File.ReadAllText(FirefoxManifest);
+            Assert.Contains(escapedExe, chromeManifest);
+            Assert.Contains("\"allowed_origins\": [\"chrome-extension://", chromeManifest);
+            Assert.Contains(escapedExe, firefoxManifest);
+            Assert.Contains("\"allowed_extensions\": [\"ClickOnceHelper@evvivio.com\"]", firefoxManifest);
 
-            Assert.Equal(chromeManifest, RegistryValue(ChromeKey, ""));
-            Assert.Equal(firefoxManifest, RegistryValue(FirefoxKey, ""));
+            Assert.Equal(ChromeManifest, RegistryValue(ChromeKey, ""));
+            Assert.Equal(FirefoxManifest, RegistryValue(FirefoxKey, ""));
             Assert.Equal(InstalledExe + " /Uninstall", RegistryValue(UninstallKey, "UninstallString"));
         }
 
@@ -123,8 +125,8 @@ namespace BelteLio.Tests
             Assert.Null(RegistryValue(ChromeKey, ""));
             Assert.Null(RegistryValue(FirefoxKey, ""));
             Assert.Null(RegistryValue(UninstallKey, "UninstallString"));
-            Assert.False(File.Exists(Path.Combine(InstallPath, "com.evvivio.clickonce.json")));
-            Assert.False(File.Exists(Path.Combine(InstallPath, "com.evvivio.clickonce.firefox.json")));
+            Assert.False(File.Exists(ChromeManifest));
+            Assert.False(File.Exists(FirefoxManifest));
             for (int i = 0; i < 100 && Directory.Exists(InstallPath); i++) Thread.Sleep(100);
             Assert.False(Directory.Exists(InstallPath));
         }
