@@ -260,10 +260,10 @@ namespace BelteLio
                 string assemblyFileName = Assembly.GetExecutingAssembly().ManifestModule.ScopeName;
 
                 // Remove registry
-                const string chromeKey = @"Software\Google\Chrome\NativeMessagingHosts\fenneria.clickonce.helper";
+                const string chromeKey = NativeMessagingHostsRegKey + ExtensionNamespace;
                 Registry.CurrentUser.DeleteSubKeyTree(chromeKey);
 
-                const string mozKey = @"Software\Mozilla\NativeMessagingHosts\fenneria.clickonce.helper";
+                const string mozKey = NativeMessagingHostsFirefoxRegKey + ExtensionNamespace;
                 Registry.CurrentUser.DeleteSubKeyTree(mozKey);
 
                 string uninstallKey = UninstallRegKey + assemblyFileName;
